@@ -68,9 +68,9 @@ internal sealed class WorkbenchWindow : Form {
     protected override void OnLoad(EventArgs args) {
         base.OnLoad(args);
         var area = Screen.FromHandle(Handle).WorkingArea;
-        var margin = new Size(LogicalToDeviceUnits(56), LogicalToDeviceUnits(88));
-        var preferred = SizeFromClientSize(new Size(LogicalToDeviceUnits(1240), LogicalToDeviceUnits(830)));
-        var minimum = SizeFromClientSize(new Size(LogicalToDeviceUnits(620), LogicalToDeviceUnits(470)));
+        var margin = new Size(DeviceUnits(56), DeviceUnits(88));
+        var preferred = SizeFromClientSize(new Size(DeviceUnits(1240), DeviceUnits(830)));
+        var minimum = SizeFromClientSize(new Size(DeviceUnits(620), DeviceUnits(470)));
         // The margin is capped at a tenth of the working area. For example, a 1000-pixel-wide area
         // with a 56-pixel margin leaves min(preferred, 944).
         var availableWidth = Math.Min(preferred.Width, area.Width - Math.Min(margin.Width, area.Width / 10));
@@ -83,6 +83,14 @@ internal sealed class WorkbenchWindow : Form {
             area.Top + (area.Height - availableHeight) / 2,
             availableWidth,
             availableHeight);
+    }
+
+    /// <summary>
+    /// Scales a logical size by the form's DPI (AutoScaleMode.Dpi) over 96, rounded as
+    /// LogicalToDeviceUnits does; Mono's WinForms lacks that member.
+    /// </summary>
+    private int DeviceUnits(int value) {
+        return (int)Math.Round(CurrentAutoScaleDimensions.Width / 96.0 * value);
     }
 
     protected override void OnHandleCreated(EventArgs args) {
