@@ -56,19 +56,24 @@ public class InstallerTests {
         }
     }
 
+    /// <summary>The wizard's controls one level down: the header's and the page's.</summary>
+    private static System.Collections.Generic.List<Control> Children(Form wizard) {
+        return wizard.Controls.Cast<Control>().SelectMany(control => control.Controls.Cast<Control>()).ToList();
+    }
+
     [Fact]
     public void TheWizardUpgradesInPlaceOrInstallsWhereChosen() {
         var previous = new Setup.Registration(@"C:\Users\a\AppData\Local\Programs\DorriDor Agent", Guid.NewGuid().ToString("N"), "0.9.0", true, false);
         Ui.Run(() => {
             using (var upgrade = new InstallWizard(previous)) {
-                var controls = upgrade.Controls.Cast<Control>().SelectMany(control => control.Controls.Cast<Control>()).ToList();
+                var controls = Children(upgrade);
                 Assert.True(controls.OfType<TextBox>().Single().ReadOnly);
                 Assert.False(controls.OfType<Button>().Single(button => button.Text == "浏览…").Enabled);
                 Assert.Contains(controls, control => control.Text == "已安装 0.9.0  ·  新版本 " + Setup.Version);
                 Assert.Equal("升级", ((Button)upgrade.AcceptButton).Text);
             }
             using (var fresh = new InstallWizard(null)) {
-                var controls = fresh.Controls.Cast<Control>().SelectMany(control => control.Controls.Cast<Control>()).ToList();
+                var controls = Children(fresh);
                 Assert.True(controls.OfType<Button>().Single(button => button.Text == "浏览…").Enabled);
                 Assert.Equal("安装", ((Button)fresh.AcceptButton).Text);
             }
