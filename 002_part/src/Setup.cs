@@ -389,8 +389,9 @@ internal static class Setup {
         if (!HasWebViewRuntime()) throw new IOException("微软 WebView2 运行时安装失败（" + installer.ExitCode + "）。请检查网络及系统安装设置后重试。");
       }
     } finally {
-      // Cleanup is best effort; an IO failure here must not hide the original result.
-      try { File.Delete(bootstrapper); Directory.Delete(folder); } catch (IOException) {}
+      // Cleanup is best effort; an IO or access failure here (such as a bootstrapper still running
+      // after the timeout) must not hide the original result.
+      try { File.Delete(bootstrapper); Directory.Delete(folder); } catch (IOException) {} catch (UnauthorizedAccessException) {}
     }
   }
 }
