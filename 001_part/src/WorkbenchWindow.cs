@@ -108,13 +108,13 @@ internal sealed class WorkbenchWindow : Form {
             var options = new CoreWebView2EnvironmentOptions(null, null, null, false, null) {
                 AllowSingleSignOnUsingOSPrimaryAccount = false
             };
-            var core = await CoreWebView2Environment.CreateAsync(null, userData, options);
+            var environment = await CoreWebView2Environment.CreateAsync(null, userData, options);
             // The user may close the window during any await; once closing is set, no further
             // startup step runs and the worker is never launched.
             if (closing) {
                 return;
             }
-            await view.EnsureCoreWebView2Async(core);
+            await view.EnsureCoreWebView2Async(environment);
             if (closing) {
                 return;
             }
@@ -140,12 +140,12 @@ internal sealed class WorkbenchWindow : Form {
             }
             workbenchUri = new Uri(match.Groups[1].Value);
             var code = match.Groups[3].Value;
-            var core2 = view.CoreWebView2;
-            Configure(core2);
+            var core = view.CoreWebView2;
+            Configure(core);
             // The pairing code is spliced into a quoted script string; the handshake pattern
             // limits it to 24 letters, digits, '_' or '-', so it holds no quote or backslash. The
             // code is filled in only in the top frame at the workbench root with no query.
-            await core2.AddScriptToExecuteOnDocumentCreatedAsync(
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(
                 "if (window === window.top && location.origin === '" + workbenchUri.GetLeftPart(UriPartial.Authority) + "' && location.pathname === '/' && !location.search) {" +
                 "addEventListener('DOMContentLoaded', function () {" +
                 "const field = document.getElementById('local-code'); const form = document.getElementById('pair');" +
@@ -156,7 +156,7 @@ internal sealed class WorkbenchWindow : Form {
             }
             // Navigation happens only after the script is registered, so the first document
             // already receives the pairing code.
-            core2.Navigate(workbenchUri.AbsoluteUri);
+            core.Navigate(workbenchUri.AbsoluteUri);
             // The worker is watched for exit only once the page is loading; an earlier exit is
             // caught by the handshake wait.
             ObserveWorker();
