@@ -143,13 +143,13 @@ sealed class InstallWizard : Form {
         // created them.
         var work = new System.Threading.Thread(delegate() {
             try {
-                // Values are copied into locals at thread start so the worker does not read fields
-                // the UI thread may change.
-                string folder = destination; bool start = withStart; bool desktop = withDesktop;
+                // The folder is copied into a local at thread start so the worker does not read a
+                // field the UI thread may change.
+                string folder = destination;
                 Action<int, string> setProgress = delegate(int percentage, string message) {
                     BeginInvoke((Action)delegate { status.Text = message; meter.Value = percentage; });
                 };
-                Setup.Install(folder, start, desktop, setProgress);
+                Setup.Install(folder, withStart, withDesktop, setProgress);
                 BeginInvoke((Action)ShowComplete);
             } catch (Exception error) {
                 BeginInvoke((Action)delegate {
