@@ -196,8 +196,8 @@ internal static class Setup {
 
   private static object Shortcut(string path) {
     var type = Type.GetTypeFromProgID("WScript.Shell", true);
-    object shell = Activator.CreateInstance(type);
-    return ((dynamic)shell).CreateShortcut(path);
+    dynamic shell = Activator.CreateInstance(type);
+    return shell.CreateShortcut(path);
   }
 
   private static bool ShortcutIsOwned(string path, string directory) {
