@@ -73,11 +73,11 @@ internal static class Setup {
         DirectoryInfo requested = new DirectoryInfo(Path.GetFullPath(directory).TrimEnd('\\', '/'));
         if (requested.Parent == null) { throw new IOException("请在驱动器中为程序指定一个文件夹。"); }
 
-        Stack<DirectoryInfo> existing = new Stack<DirectoryInfo>();
+        Stack<DirectoryInfo> levels = new Stack<DirectoryInfo>();
         // Ancestors are pushed onto a stack so the checks run from the drive root down. Levels
         // that don't exist yet are skipped.
-        for (DirectoryInfo current = requested; current != null; current = current.Parent) { existing.Push(current); }
-        foreach (DirectoryInfo current in existing) {
+        for (DirectoryInfo current = requested; current != null; current = current.Parent) { levels.Push(current); }
+        foreach (DirectoryInfo current in levels) {
             FileAttributes attributes;
             try { attributes = File.GetAttributes(current.FullName); }
             catch (FileNotFoundException) { continue; }
@@ -264,11 +264,11 @@ internal static class Setup {
         string quotedWorker = "'" + worker.Replace("'", "''") + "'";
         // The worker gets this process's id and the install id. PowerShell deletes the temporary
         // copy once the worker exits, whether or not it succeeded.
-        string recovery = "$worker = " + quotedWorker + "\r\ntry { & $worker --finish " + Process.GetCurrentProcess().Id + " " + registeredProduct.InstallId + " } finally { Remove-Item -LiteralPath $worker -Force -ErrorAction SilentlyContinue }";
+        string script = "$worker = " + quotedWorker + "\r\ntry { & $worker --finish " + Process.GetCurrentProcess().Id + " " + registeredProduct.InstallId + " } finally { Remove-Item -LiteralPath $worker -Force -ErrorAction SilentlyContinue }";
         string powershell = Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
         // The script is passed as Base64 of UTF-16LE text, which is what -EncodedCommand expects.
         // This avoids quoting the script on the command line.
-        try { Process.Start(new ProcessStartInfo(powershell, "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(recovery))) { UseShellExecute = false, CreateNoWindow = true }); }
+        try { Process.Start(new ProcessStartInfo(powershell, "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script))) { UseShellExecute = false, CreateNoWindow = true }); }
         catch { File.Delete(worker); throw; }
         return 0;
     }
